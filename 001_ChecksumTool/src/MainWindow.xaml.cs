@@ -106,6 +106,7 @@ namespace ChecksumTool
             tbUserName.Text = "";
             tbPassword.Clear();
             tbFileName.Text = "";
+            tbXMLFileType.Text = "";
             tbSubmitterID.Text = "";
             tbSubmitterName.Text = "";
             tbPrimaryReference.Text = "";
