@@ -40,7 +40,7 @@ string? PayloadPath(string repository, string fileName)
         ? Path.Combine(folder, fileName) : null;
 }
 
-StatusChange NextStatus(int index) => new((index + 1).ToString(), statuses[index], DateTime.Now.ToString(TimeFormat));
+StatusChange StatusChangeAt(int index) => new((index + 1).ToString(), statuses[index], DateTime.Now.ToString(TimeFormat));
 
 var service = app.MapGroup("/APEX/Service/APEXPublicServer.svc");
 var secured = service.MapGroup("").AddEndpointFilter(async (context, next) =>
@@ -111,7 +111,7 @@ secured.MapPost("/payloads/{repository}", async (string repository, HttpRequest 
         payload.SelectSingleNode("/REQUEST_GROUP/REQUESTING_PARTY/@_Identifier | /RESPONSE_GROUP/REQUESTING_PARTY/@_Identifier")?.Value ?? "",
         payload.SelectSingleNode("/REQUEST_GROUP/REQUEST/PRIA_REQUEST/RECORDING_TRANSACTION_IDENTIFIER/@_Value"
             + " | /RESPONSE_GROUP/RESPONSE/RESPONSE_DATA/PRIA_RESPONSE/RECORDING_TRANSACTION_IDENTIFIER/@_Value")?.Value ?? "",
-        DateTime.Now, [NextStatus(0)]);
+        DateTime.Now, [StatusChangeAt(0)]);
     return Results.Json(new { result = fileName });
 });
 
@@ -131,7 +131,7 @@ secured.MapPatch("/payloads/{repository}/{file_name}", (string repository, strin
                 return Error(404, "No transaction " + file_name + ".");
             if (transaction.History.Count == statuses.Length)
                 return Error(400, "Transaction " + file_name + " is already " + statuses[^1] + ".");
-            transaction.History.Add(NextStatus(transaction.History.Count));
+            transaction.History.Add(StatusChangeAt(transaction.History.Count));
             return Results.Json(new { result = transaction.History[^1].Status });
         default:
             return Error(400, "Unknown operation " + operation + ".");
