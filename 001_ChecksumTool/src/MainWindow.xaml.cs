@@ -56,7 +56,10 @@ namespace ChecksumTool
                         // With no resolver, external DTDs and entities referenced by the file are
                         // not fetched while loading.
                         xmlDoc.XmlResolver = null;
-                        xmlDoc.Load(fsXMLFile);
+                        using (fsXMLFile)
+                        {
+                            xmlDoc.Load(fsXMLFile);
+                        }
 
                         // choose the correct XPath
                         string strPath = null;
@@ -196,10 +199,9 @@ namespace ChecksumTool
             }
             else
             {
-                // When login fails, the raw JSON error body is shown in the result box. A non-JSON
-                // body would make deserialization throw.
-                dynamic errorResult = JsonConvert.DeserializeObject(response.Content);
-                string strErrorMessage = errorResult.ToString();
+                // When login fails, the JSON error body is shown in the result box, or the call's
+                // status when the body is empty or not JSON.
+                string strErrorMessage = getErrorMessage(response);
                 tbValidationResult.Text = strErrorMessage;
             }
         }
@@ -224,7 +226,10 @@ namespace ChecksumTool
                 FileStream fsXMLFile = new FileStream(filename, FileMode.Open, FileAccess.Read);
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.XmlResolver = null;
-                xmlDoc.Load(fsXMLFile);
+                using (fsXMLFile)
+                {
+                    xmlDoc.Load(fsXMLFile);
+                }
 
                 // The root element decides the file type. If it is neither REQUEST_GROUP nor
                 // RESPONSE_GROUP, only the file name field changes and the other fields keep their
@@ -330,6 +335,23 @@ namespace ChecksumTool
             return strSalt;
         }
 
+        /// <summary>
+        /// Returns the JSON error body of a failed call as text, or the call's status when the body
+        /// is empty or not JSON.
+        /// </summary>
+        public static string getErrorMessage(IRestResponse response)
+        {
+            try
+            {
+                dynamic errorResult = JsonConvert.DeserializeObject(response.Content);
+                return errorResult.ToString();
+            }
+            catch (Exception)
+            {
+                return "Web service call failed. (" + (response.ErrorMessage ?? response.StatusDescription) + ")";
+            }
+        }
+
         public static string HashPassword(string srcPassword, string srcSalt)
         {
             String hashValue = srcPassword + srcSalt;
@@ -417,8 +439,7 @@ namespace ChecksumTool
             }
             else
             {
-                dynamic errorResult = JsonConvert.DeserializeObject(response.Content);
-                string strErrorMessage = errorResult.ToString();
+                string strErrorMessage = getErrorMessage(response);
                 // A login failure is reported in the validation result box, while a store failure
                 // is reported on the message line.
                 tbValidationResult.Text = strErrorMessage;

@@ -98,6 +98,25 @@ namespace Web_Service_Toolbox
         }
 
         ////!
+        //! Function:     getErrorMessage
+        //! Description:  Returns the Exception message, or the whole JSON body, of a failed APEX
+        //!               response; the call's status when the body holds no such JSON.
+        ////!
+        private static string getErrorMessage(RestSharp.IRestResponse restResponse,
+                                              bool bExceptionMessage)
+        {
+            try
+            {
+                dynamic parseObj = Newtonsoft.Json.JsonConvert.DeserializeObject(restResponse.Content);
+                return bExceptionMessage ? parseObj.Exception.Message : parseObj.ToString();
+            }
+            catch (Exception)
+            {
+                return "Web service call failed. (" + (restResponse.ErrorMessage ?? restResponse.StatusDescription) + ")";
+            }
+        }
+
+        ////!
         //! Function:     btnBrowseLocalFolders_Click
         //! Description:  Displays Browse For Folder panel.
         ////!
@@ -107,7 +126,8 @@ namespace Web_Service_Toolbox
             System.Windows.Forms.FolderBrowserDialog folderDlg = new System.Windows.Forms.FolderBrowserDialog();
             System.Windows.Forms.DialogResult result = folderDlg.ShowDialog();
             string folderName = folderDlg.SelectedPath;
-            tbLocalFolderName.Text = folderName;
+            if (result == System.Windows.Forms.DialogResult.OK)
+                tbLocalFolderName.Text = folderName;
         }
 
         ////!
@@ -248,16 +268,14 @@ namespace Web_Service_Toolbox
                 }
                 else
                 {
-                    dynamic parseObj2 = Newtonsoft.Json.JsonConvert.DeserializeObject(restResponse.Content);
-                    string errorMessage = parseObj2.Exception.Message;
+                    string errorMessage = getErrorMessage(restResponse, true);
                     tbMessageLine.Text = errorMessage;
                 }
 
             }
             else
             {
-                dynamic parseObj2 = Newtonsoft.Json.JsonConvert.DeserializeObject(restResponse.Content);
-                tbMessageLine.Text = parseObj2.ToString();
+                tbMessageLine.Text = getErrorMessage(restResponse, false);
             }
         }
 
@@ -331,15 +349,13 @@ namespace Web_Service_Toolbox
                 }
                 else
                 {
-                    dynamic parseObj2 = Newtonsoft.Json.JsonConvert.DeserializeObject(restResponse.Content);
-                    string errorMessage = parseObj2.Exception.Message;
+                    string errorMessage = getErrorMessage(restResponse, true);
                     tbMessageLine.Text = errorMessage;
                 }
             }
             else
             {
-                dynamic parseObj2 = Newtonsoft.Json.JsonConvert.DeserializeObject(restResponse.Content);
-                tbMessageLine.Text = parseObj2.ToString();
+                tbMessageLine.Text = getErrorMessage(restResponse, false);
             }
             
             return arryReturnValue;
@@ -433,8 +449,7 @@ namespace Web_Service_Toolbox
                  }
                     else
                     {
-                        dynamic parseObj2 = Newtonsoft.Json.JsonConvert.DeserializeObject(restResponse.Content);
-                        string errorMessage = parseObj2.Exception.Message;
+                        string errorMessage = getErrorMessage(restResponse, true);
                         tbMessageLine.Clear();
                         tbMessageLine.Text = errorMessage;
                     }
@@ -442,8 +457,7 @@ namespace Web_Service_Toolbox
             }
             else
             {
-                dynamic parseObj2 = Newtonsoft.Json.JsonConvert.DeserializeObject(restResponse.Content);
-                tbMessageLine.Text = parseObj2.ToString();
+                tbMessageLine.Text = getErrorMessage(restResponse, false);
             }
 
 
@@ -451,7 +465,7 @@ namespace Web_Service_Toolbox
             return bRetValue;
         }
 
-        private void DownloadRemoteFile(string strRepositoryType,
+        private bool DownloadRemoteFile(string strRepositoryType,
                                        string strFileName,
                                        string strLocalFolder)
         {
@@ -460,6 +474,7 @@ namespace Web_Service_Toolbox
             // Clear message line
             tbMessageLine.Text = "";
 
+            bool bRetValue = false;
 
             RestSharp.RestClient client = null;
             RestSharp.RestRequest request = null;
@@ -516,26 +531,26 @@ namespace Web_Service_Toolbox
                     if (!IsPathInsideFolder(strLocalFolder, destPath))
                     {
                         tbMessageLine.Text = "Remote file name " + strFileName + " does not resolve to a path inside the local folder.";
-                        return;
+                        return bRetValue;
                     }
                     XmlReader xmlReader = XmlReader.Create(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(restResponse.Content)));
                     XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.Load(xmlReader);
                     xmlDoc.Save(destPath);
+                    bRetValue = true;
                 }
                 else
                 {
-                    dynamic parseObj2 = Newtonsoft.Json.JsonConvert.DeserializeObject(restResponse.Content);
-                    string errorMessage = parseObj2.Exception.Message;
+                    string errorMessage = getErrorMessage(restResponse, true);
                     tbMessageLine.Text = errorMessage;
                 }
             }
             else
             {
-                dynamic parseObj2 = Newtonsoft.Json.JsonConvert.DeserializeObject(restResponse.Content);
-                tbMessageLine.Text = parseObj2.ToString();
+                tbMessageLine.Text = getErrorMessage(restResponse, false);
             }
 
+            return bRetValue;
         }
 
         private static bool IsPathInsideFolder(string strFolder,
@@ -594,7 +609,10 @@ namespace Web_Service_Toolbox
                 FileStream fs = new FileStream(strFileName, FileMode.Open, FileAccess.Read);
                 XmlDocument sendingDoc = new XmlDocument();
                 sendingDoc.XmlResolver = null;
-                sendingDoc.Load(fs);
+                using (fs)
+                {
+                    sendingDoc.Load(fs);
+                }
 
                 endpoint = null;
                 client = null;
@@ -638,22 +656,19 @@ namespace Web_Service_Toolbox
                         }
                         else
                         {
-                            dynamic parseObj3 = Newtonsoft.Json.JsonConvert.DeserializeObject(restResponse.Content);
-                            string errorMessage = parseObj3.Exception.Message;
+                            string errorMessage = getErrorMessage(restResponse, true);
                             tbMessageLine.Text = errorMessage;
                         }
                 }
                 else
                 {
-                    dynamic parseObj2 = Newtonsoft.Json.JsonConvert.DeserializeObject(restResponse.Content);
-                    string errorMessage = parseObj2.Exception.Message;
+                    string errorMessage = getErrorMessage(restResponse, true);
                     tbMessageLine.Text = errorMessage;
                 }
             }
             else
             {
-                dynamic parseObj = Newtonsoft.Json.JsonConvert.DeserializeObject(restResponse.Content);
-                tbMessageLine.Text = parseObj.ToString();
+                tbMessageLine.Text = getErrorMessage(restResponse, false);
             }
 
             return bRetValue;
@@ -724,15 +739,13 @@ namespace Web_Service_Toolbox
                 }
                 else
                 {
-                    dynamic parseObj2 = Newtonsoft.Json.JsonConvert.DeserializeObject(restResponse.Content);
-                    string errorMessage = parseObj2.Exception.Message;
+                    string errorMessage = getErrorMessage(restResponse, true);
                     tbMessageLine.Text = errorMessage;
                 }
             }
             else
             {
-                dynamic parseObj = Newtonsoft.Json.JsonConvert.DeserializeObject(restResponse.Content);
-                tbMessageLine.Text = parseObj.ToString();
+                tbMessageLine.Text = getErrorMessage(restResponse, false);
             }
 
 
@@ -826,6 +839,12 @@ namespace Web_Service_Toolbox
         private void btnSend_Click(object sender,
                                    RoutedEventArgs e)
         {
+            if (cbRepository.SelectedItem == null || !Directory.Exists(tbLocalFolderName.Text))
+            {
+                tbMessageLine.Text = "Missing required entries. (Repository or Local Folder)";
+                return;
+            }
+
             string strRepository = (cbRepository.SelectedItem as ComboBoxItem).Content as string;
             string strLocalFileFolder = tbLocalFolderName.Text;
 
@@ -845,6 +864,12 @@ namespace Web_Service_Toolbox
         {
             bool success;
 
+            if (cbRepository.SelectedItem == null || !Directory.Exists(tbLocalFolderName.Text))
+            {
+                tbMessageLine.Text = "Missing required entries. (Repository or Local Folder)";
+                return;
+            }
+
             string strLocalFileFolder = tbLocalFolderName.Text;
 
             string strRepository = (cbRepository.SelectedItem as ComboBoxItem).Content as string;
@@ -855,8 +880,9 @@ namespace Web_Service_Toolbox
                 for (int i = 0; i < arryRemoteFiles.Length; i++)
                 {
                     success = LockUnlockRemoteFile(strRepository, arryRemoteFiles[i], "lock");
-                    DownloadRemoteFile(strRepository, arryRemoteFiles[i], strLocalFileFolder);
-                    success = DeleteRemoteFile(strRepository, arryRemoteFiles[i]);
+                    success = DownloadRemoteFile(strRepository, arryRemoteFiles[i], strLocalFileFolder);
+                    if (success)
+                        success = DeleteRemoteFile(strRepository, arryRemoteFiles[i]);
                 }
             }
         }
@@ -864,6 +890,12 @@ namespace Web_Service_Toolbox
         private void btnLock_Click(object sender,
                                    RoutedEventArgs e)
         {
+            if (cbFileNames.SelectedItem == null)
+            {
+                tbMessageLine.Text = "Missing required entries. (Repository or File Name)";
+                return;
+            }
+
             string strRepository = (cbRepositoryName.SelectedItem as ComboBoxItem).Content as string;
 
             string strFileName = cbFileNames.SelectedItem.ToString();
@@ -874,6 +906,12 @@ namespace Web_Service_Toolbox
         private void btnUnlock_Click(object sender,
                                      RoutedEventArgs e)
         {
+            if (cbFileNames.SelectedItem == null)
+            {
+                tbMessageLine.Text = "Missing required entries. (Repository or File Name)";
+                return;
+            }
+
             string strRepository = (cbRepositoryName.SelectedItem as ComboBoxItem).Content as string;
 
             string strFileName = cbFileNames.SelectedItem.ToString();
@@ -884,6 +922,12 @@ namespace Web_Service_Toolbox
         private void btnDelete_Click(object sender,
                                      RoutedEventArgs e)
         {
+            if (cbFileNames.SelectedItem == null)
+            {
+                tbMessageLine.Text = "Missing required entries. (Repository or File Name)";
+                return;
+            }
+
             string strRepository = (cbRepositoryName.SelectedItem as ComboBoxItem).Content as string;
 
             string strFileName = cbFileNames.SelectedItem.ToString();
@@ -937,14 +981,14 @@ namespace Web_Service_Toolbox
 
                 if (chkTransactionHistory.IsChecked == true)
                 {
-                    endpoint = "https://" + getHost() + "/APEX/Service/APEXPublicServer.svc/transaction?submitter_id=" + tbSubmitterID.Text
-                    + "&primary_reference=" + tbPrimaryReference.Text + "&include_history=true";
+                    endpoint = "https://" + getHost() + "/APEX/Service/APEXPublicServer.svc/transaction?submitter_id=" + Uri.EscapeDataString(tbSubmitterID.Text)
+                    + "&primary_reference=" + Uri.EscapeDataString(tbPrimaryReference.Text) + "&include_history=true";
 
                 }
                 else
                 {
-                    endpoint = "https://" + getHost() + "/APEX/Service/APEXPublicServer.svc/transaction?submitter_id=" + tbSubmitterID.Text
-                    + "&primary_reference=" + tbPrimaryReference.Text + "&include_history=false";
+                    endpoint = "https://" + getHost() + "/APEX/Service/APEXPublicServer.svc/transaction?submitter_id=" + Uri.EscapeDataString(tbSubmitterID.Text)
+                    + "&primary_reference=" + Uri.EscapeDataString(tbPrimaryReference.Text) + "&include_history=false";
                 }
 
                 client = new RestSharp.RestClient(endpoint);
@@ -1050,15 +1094,13 @@ namespace Web_Service_Toolbox
                 }
                 else
                 {
-                    dynamic parseObj2 = Newtonsoft.Json.JsonConvert.DeserializeObject(restResponse.Content);
-                    string errorMessage = parseObj2.Exception.Message;
+                    string errorMessage = getErrorMessage(restResponse, true);
                     tbMessageLine.Text = errorMessage;
                 }
             }
             else
             {
-                dynamic parseObj = Newtonsoft.Json.JsonConvert.DeserializeObject(restResponse.Content);
-                tbMessageLine.Text = parseObj.ToString();
+                tbMessageLine.Text = getErrorMessage(restResponse, false);
             }
         }
 
