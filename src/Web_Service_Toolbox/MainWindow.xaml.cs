@@ -143,9 +143,9 @@ namespace Web_Service_Toolbox
             // Base endpoint URI
             string endpoint = "https://" + getHost() + "/APEX/Service/APEXPublicServer.svc/user/login";
 
-            string strB64Hash = GetSalt(tbUserName.Text);
+            string strSalt = GetSalt(tbUserName.Text);
             string passw = tbPassword.Password.ToString();
-            string hashedPassword = HashPassword(passw, strB64Hash);
+            string hashedPassword = HashPassword(passw, strSalt);
 
             // Request Body Template
             String bodyObjStr;
@@ -294,9 +294,9 @@ namespace Web_Service_Toolbox
             // Base endpoint URI
             string endpoint = "https://" + getHost() + "/APEX/Service/APEXPublicServer.svc/user/login";
 
-            string strB64Hash = GetSalt(tbUserName.Text);
+            string strSalt = GetSalt(tbUserName.Text);
             string passw = tbPassword.Password.ToString();
-            string hashedPassword = HashPassword(passw, strB64Hash);
+            string hashedPassword = HashPassword(passw, strSalt);
 
             // Request Body Template
             String bodyObjStr;
@@ -390,9 +390,9 @@ namespace Web_Service_Toolbox
             // Base endpoint URI
             string endpoint = "https://" + getHost() + "/APEX/Service/APEXPublicServer.svc/user/login";
 
-            string strB64Hash = GetSalt(tbUserName.Text);
+            string strSalt = GetSalt(tbUserName.Text);
             string passw = tbPassword.Password.ToString();
-            string hashedPassword = HashPassword(passw, strB64Hash);
+            string hashedPassword = HashPassword(passw, strSalt);
 
             // Request Body Template
             String bodyObjStr;
@@ -483,9 +483,9 @@ namespace Web_Service_Toolbox
             // Base endpoint URI
             string endpoint = "https://" + getHost() + "/APEX/Service/APEXPublicServer.svc/user/login";
 
-            string strB64Hash = GetSalt(tbUserName.Text);
+            string strSalt = GetSalt(tbUserName.Text);
             string passw = tbPassword.Password.ToString();
-            string hashedPassword = HashPassword(passw, strB64Hash);
+            string hashedPassword = HashPassword(passw, strSalt);
 
             // Request Body Template
             String bodyObjStr;
@@ -575,9 +575,9 @@ namespace Web_Service_Toolbox
             // Base endpoint URI
             string endpoint = "https://" + getHost() + "/APEX/Service/APEXPublicServer.svc/user/login";
 
-            string strB64Hash = GetSalt(tbUserName.Text);
+            string strSalt = GetSalt(tbUserName.Text);
             string passw = tbPassword.Password.ToString();
-            string hashedPassword = HashPassword(passw, strB64Hash);
+            string hashedPassword = HashPassword(passw, strSalt);
 
             // Request Body Template
             String bodyObjStr;
@@ -689,9 +689,9 @@ namespace Web_Service_Toolbox
             // Base endpoint URI
             string endpoint = "https://" + getHost() + "/APEX/Service/APEXPublicServer.svc/user/login";
 
-            string strB64Hash = GetSalt(tbUserName.Text);
+            string strSalt = GetSalt(tbUserName.Text);
             string passw = tbPassword.Password.ToString();
-            string hashedPassword = HashPassword(passw, strB64Hash);
+            string hashedPassword = HashPassword(passw, strSalt);
 
             // Request Body Template
             String bodyObjStr;
@@ -950,9 +950,9 @@ namespace Web_Service_Toolbox
             // Base endpoint URI
             string endpoint = "https://" + getHost() + "/APEX/Service/APEXPublicServer.svc/user/login";
 
-            string strB64Hash = GetSalt(tbUserName.Text);
+            string strSalt = GetSalt(tbUserName.Text);
             string passw = tbPassword.Password.ToString();
-            string hashedPassword = HashPassword(passw, strB64Hash);
+            string hashedPassword = HashPassword(passw, strSalt);
 
             // Request Body Template
             String bodyObjStr;
