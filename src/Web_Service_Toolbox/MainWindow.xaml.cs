@@ -199,17 +199,17 @@ namespace Web_Service_Toolbox
                     }
                     else
                     {
-                        TextBlock[] headerTextBlocks = new TextBlock[jsonData.Count + 1];
+                        TextBlock[] col0 = new TextBlock[jsonData.Count + 1];
                         TextBlock[] col1 = new TextBlock[jsonData.Count + 1];
                         TextBlock[] col2 = new TextBlock[jsonData.Count + 1];
                         TextBlock[] col3 = new TextBlock[jsonData.Count + 1];
 
-                        headerTextBlocks[0] = new TextBlock();
-                        headerTextBlocks[0].Padding = new Thickness(0, 5, 25, 5);
-                        headerTextBlocks[0].Text = "Created";
-                        Grid.SetRow(headerTextBlocks[0], 0);
-                        Grid.SetColumn(headerTextBlocks[0], 0);
-                        resultGrid.Children.Add(headerTextBlocks[0]);
+                        col0[0] = new TextBlock();
+                        col0[0].Padding = new Thickness(0, 5, 25, 5);
+                        col0[0].Text = "Created";
+                        Grid.SetRow(col0[0], 0);
+                        Grid.SetColumn(col0[0], 0);
+                        resultGrid.Children.Add(col0[0]);
 
                         col1[0] = new TextBlock();
                         col1[0].Padding = new Thickness(0, 5, 25, 5);
@@ -236,12 +236,12 @@ namespace Web_Service_Toolbox
                         {
                             resultGrid.RowDefinitions.Add(new RowDefinition());
 
-                            headerTextBlocks[i] = new TextBlock();
-                            headerTextBlocks[i].Padding = new Thickness(0, 5, 25, 5);
-                            headerTextBlocks[i].Text = (string)jsonData[i - 1]["created"];
-                            Grid.SetRow(headerTextBlocks[i], i);
-                            Grid.SetColumn(headerTextBlocks[i], 0);
-                            resultGrid.Children.Add(headerTextBlocks[i]);
+                            col0[i] = new TextBlock();
+                            col0[i].Padding = new Thickness(0, 5, 25, 5);
+                            col0[i].Text = (string)jsonData[i - 1]["created"];
+                            Grid.SetRow(col0[i], i);
+                            Grid.SetColumn(col0[i], 0);
+                            resultGrid.Children.Add(col0[i]);
 
                             col1[i] = new TextBlock();
                             col1[i].Padding = new Thickness(0, 5, 25, 5);
@@ -1039,16 +1039,16 @@ namespace Web_Service_Toolbox
                         }
                         else
                         {
-                            TextBlock[] headerTextBlocks = new TextBlock[jsonData.Count + 1];
+                            TextBlock[] col0 = new TextBlock[jsonData.Count + 1];
                             TextBlock[] col1 = new TextBlock[jsonData.Count + 1];
                             TextBlock[] col2 = new TextBlock[jsonData.Count + 1];
 
-                            headerTextBlocks[0] = new TextBlock();
-                            headerTextBlocks[0].Padding = new Thickness(0, 5, 25, 5);
-                            headerTextBlocks[0].Text = "Code";
-                            Grid.SetRow(headerTextBlocks[0], 0);
-                            Grid.SetColumn(headerTextBlocks[0], 0);
-                            historyGrid.Children.Add(headerTextBlocks[0]);
+                            col0[0] = new TextBlock();
+                            col0[0].Padding = new Thickness(0, 5, 25, 5);
+                            col0[0].Text = "Code";
+                            Grid.SetRow(col0[0], 0);
+                            Grid.SetColumn(col0[0], 0);
+                            historyGrid.Children.Add(col0[0]);
 
                             col1[0] = new TextBlock();
                             col1[0].Padding = new Thickness(0, 5, 25, 5);
@@ -1068,12 +1068,12 @@ namespace Web_Service_Toolbox
                             {
                                 historyGrid.RowDefinitions.Add(new RowDefinition());
 
-                                headerTextBlocks[i] = new TextBlock();
-                                headerTextBlocks[i].Padding = new Thickness(0, 5, 25, 5);
-                                headerTextBlocks[i].Text = (string)jsonData[i - 1]["TRANSACTION_STATUS_ID"];
-                                Grid.SetRow(headerTextBlocks[i], i);
-                                Grid.SetColumn(headerTextBlocks[i], 0);
-                                historyGrid.Children.Add(headerTextBlocks[i]);
+                                col0[i] = new TextBlock();
+                                col0[i].Padding = new Thickness(0, 5, 25, 5);
+                                col0[i].Text = (string)jsonData[i - 1]["TRANSACTION_STATUS_ID"];
+                                Grid.SetRow(col0[i], i);
+                                Grid.SetColumn(col0[i], 0);
+                                historyGrid.Children.Add(col0[i]);
 
                                 col1[i] = new TextBlock();
                                 col1[i].Padding = new Thickness(0, 5, 25, 5);
